@@ -1,0 +1,4 @@
+namespace AlviRex
+{
+    public enum UpgradeStatus { UPGRADE_SUCCESS, UPGRADE_FAILED, UPGRADE_ERROR };
+}
