@@ -488,7 +488,7 @@ namespace AlviRex
 
         private static Boolean IsPathInsideFolder(String baseFolder, String path)
         {
-            String fullBase = Path.GetFullPath(baseFolder).TrimEnd('\\', '/') + "\\";
+            String fullBase = Path.GetFullPath(baseFolder).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
             String fullPath = Path.GetFullPath(path);
             return fullPath.StartsWith(fullBase, StringComparison.OrdinalIgnoreCase);
         }
