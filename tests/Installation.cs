@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Compression;
 using AlviRex;
 using Xunit;
 
@@ -36,9 +37,29 @@ namespace Tests
             return Path.Combine(Home, "packs", name);
         }
 
+        // A copy of a sample pack with one entry written anew, or left out when content is null.
+        public static String PackWith(String sample, String entry, String content)
+        {
+            String path = Pack(Path.GetRandomFileName()); // a new name each time: the library leaves the packs it read open
+            File.Copy(Pack(sample), path, true);
+            using (ZipArchive zip = ZipFile.Open(path, ZipArchiveMode.Update))
+            {
+                zip.GetEntry(entry)?.Delete();
+                if (content != null)
+                    using (StreamWriter writer = new StreamWriter(zip.CreateEntry(entry).Open()))
+                        writer.Write(content);
+            }
+            return path;
+        }
+
         public static String Read(String path)
         {
             return File.ReadAllText(Path.Combine(Home, path));
+        }
+
+        public static void Write(String path, String content)
+        {
+            File.WriteAllText(Path.Combine(Home, path), content);
         }
     }
 }
