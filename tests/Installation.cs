@@ -40,7 +40,7 @@ namespace Tests
         // A copy of a sample pack with one entry written anew, or left out when content is null.
         public static String PackWith(String sample, String entry, String content)
         {
-            String path = Pack(Path.GetRandomFileName()); // a new name each time: the library leaves the packs it read open
+            String path = Pack(Path.GetRandomFileName());
             File.Copy(Pack(sample), path, true);
             using (ZipArchive zip = ZipFile.Open(path, ZipArchiveMode.Update))
             {

@@ -7,6 +7,7 @@ using System.Threading;
 using System.Linq;
 using System.IO.Compression;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 
 namespace AlviRex
 {
@@ -134,6 +135,8 @@ namespace AlviRex
             file.Close();
         }
 
+        // The output and error threads of a script log at the same time.
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void RecordEventInLog(String message)
         {
             String line = "[ " + DateTime.Now.ToString() + " - " + Thread.CurrentThread.ManagedThreadId + " ] " + message;
@@ -162,6 +165,7 @@ namespace AlviRex
             return errorLog;
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public List<String> GetRichTextBoxOutput()
         {
             List<String> temp = new List<String>(richTextList);
@@ -501,9 +505,11 @@ namespace AlviRex
             {
                 ConsoleLog("- Pre Upgrade Checks Failed. Contact support@vendor.example");
                 RecordEventInLog("Pre Upgrade Checks Failed");
+                zipFile.Dispose();
                 return false;
             }
             zipFileEntry.ExtractToFile(Path.Combine(scriptFolderPath + "preUpgradeStart.bat"), true);
+            zipFile.Dispose();
             var exitCode = await ExecuteScript("preUpgradeStart.bat", cmdArgs, true);
             if (exitCode != 0)
                 return false;
@@ -655,6 +661,7 @@ namespace AlviRex
                     }
                 }
             }
+            zipFile.Dispose();
             if (exitCode == 0)
             {
                 if (isPythonUpgradeNeeded)
