@@ -270,10 +270,10 @@ namespace AlviRex
                 foreach (String keyValuePair in keyValuePairs)
                 {
 
-                    String nTrimmedKeyValuePair = keyValuePair.Trim();
-                    if (nTrimmedKeyValuePair != "" && nTrimmedKeyValuePair[0] != '#' && nTrimmedKeyValuePair.Contains("="))
+                    String trimmedKeyValuePair = keyValuePair.Trim();
+                    if (trimmedKeyValuePair != "" && trimmedKeyValuePair[0] != '#' && trimmedKeyValuePair.Contains("="))
                     {
-                        String[] parts = nTrimmedKeyValuePair.Split('=');
+                        String[] parts = trimmedKeyValuePair.Split('=');
                         String key = parts[0].TrimEnd();
                         String value = parts[1].TrimStart().Trim('"');
                         if (key == "" || value == "")
@@ -303,10 +303,10 @@ namespace AlviRex
                 foreach (String keyValuePair in keyValuePairs)
                 {
 
-                    String nTrimmedKeyValuePair = keyValuePair.Trim();
-                    if (nTrimmedKeyValuePair != "" && nTrimmedKeyValuePair[0] != '#' && nTrimmedKeyValuePair.Contains("="))
+                    String trimmedKeyValuePair = keyValuePair.Trim();
+                    if (trimmedKeyValuePair != "" && trimmedKeyValuePair[0] != '#' && trimmedKeyValuePair.Contains("="))
                     {
-                        String[] parts = nTrimmedKeyValuePair.Split('=');
+                        String[] parts = trimmedKeyValuePair.Split('=');
                         String key = parts[0].TrimEnd();
                         String value = parts[1].TrimStart().Trim('"');
                         if (key == "" || value == "")
@@ -336,10 +336,10 @@ namespace AlviRex
                 foreach (String keyValuePair in keyValuePairs)
                 {
 
-                    String nTrimmedKeyValuePair = keyValuePair.Trim();
-                    if (nTrimmedKeyValuePair != "" && nTrimmedKeyValuePair[0] != '#' && nTrimmedKeyValuePair.Contains("="))
+                    String trimmedKeyValuePair = keyValuePair.Trim();
+                    if (trimmedKeyValuePair != "" && trimmedKeyValuePair[0] != '#' && trimmedKeyValuePair.Contains("="))
                     {
-                        String[] parts = nTrimmedKeyValuePair.Split('=');
+                        String[] parts = trimmedKeyValuePair.Split('=');
                         String key = parts[0].TrimEnd();
                         String value = parts[1].TrimStart().Trim('"');
                         if (key == "" || value == "")
@@ -370,10 +370,10 @@ namespace AlviRex
                 foreach (String keyValuePair in keyValuePairs)
                 {
 
-                    String nTrimmedKeyValuePair = keyValuePair.Trim();
-                    if (nTrimmedKeyValuePair != "" && nTrimmedKeyValuePair[0] != '#' && nTrimmedKeyValuePair.Contains("="))
+                    String trimmedKeyValuePair = keyValuePair.Trim();
+                    if (trimmedKeyValuePair != "" && trimmedKeyValuePair[0] != '#' && trimmedKeyValuePair.Contains("="))
                     {
-                        String[] parts = nTrimmedKeyValuePair.Split('=');
+                        String[] parts = trimmedKeyValuePair.Split('=');
                         String key = parts[0].TrimEnd();
                         String value = parts[1].TrimStart().Trim('"');
                         if (key == "" || value == "")
@@ -408,10 +408,10 @@ namespace AlviRex
                 foreach (String keyValuePair in keyValuePairs)
                 {
 
-                    String nTrimmedKeyValuePair = keyValuePair.Trim();
-                    if (nTrimmedKeyValuePair != "" && nTrimmedKeyValuePair[0] != '#' && nTrimmedKeyValuePair.Contains("="))
+                    String trimmedKeyValuePair = keyValuePair.Trim();
+                    if (trimmedKeyValuePair != "" && trimmedKeyValuePair[0] != '#' && trimmedKeyValuePair.Contains("="))
                     {
-                        String[] parts = nTrimmedKeyValuePair.Split('=');
+                        String[] parts = trimmedKeyValuePair.Split('=');
                         String key = parts[0].TrimEnd();
                         String value = parts[1].TrimStart().Trim('"');
                         if (key == "" || value == "")
@@ -562,10 +562,10 @@ namespace AlviRex
                 foreach (String keyValuePair in data)
                 {
 
-                    String nTrimmedKeyValuePair = keyValuePair.Trim();
-                    if (nTrimmedKeyValuePair != "" && nTrimmedKeyValuePair[0] != '#' && nTrimmedKeyValuePair.Contains("="))
+                    String trimmedKeyValuePair = keyValuePair.Trim();
+                    if (trimmedKeyValuePair != "" && trimmedKeyValuePair[0] != '#' && trimmedKeyValuePair.Contains("="))
                     {
-                        String[] parts = nTrimmedKeyValuePair.Split('=');
+                        String[] parts = trimmedKeyValuePair.Split('=');
                         String key = parts[0].TrimEnd();
                         String value = parts[1].TrimStart().Trim('"');
                         if (key == "" || value == "")
