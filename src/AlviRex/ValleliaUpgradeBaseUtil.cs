@@ -465,10 +465,10 @@ namespace AlviRex
                         {
                             throw new IOException("Entry is outside the target directory: " + entry.FullName);
                         }
-                        String destionationFolder = Path.GetDirectoryName(destinationPath);
-                        if (!Directory.Exists(destionationFolder))
+                        String destinationFolder = Path.GetDirectoryName(destinationPath);
+                        if (!Directory.Exists(destinationFolder))
                         {
-                            Directory.CreateDirectory(destionationFolder);
+                            Directory.CreateDirectory(destinationFolder);
                         }
                         if (!Directory.Exists(destinationPath))
                         {
