@@ -198,9 +198,8 @@ namespace AlviRex
                     }
                     else
                     {
-                        String text = e.Data;
-                        if (printTrace) RecordEventInLog(text);
-                        output = text;
+                        if (printTrace) RecordEventInLog(e.Data);
+                        output = e.Data;
                     }
                 };
                 process.ErrorDataReceived += (sender, e) =>
@@ -211,9 +210,8 @@ namespace AlviRex
                     }
                     else
                     {
-                        String text = e.Data;
-                        errorLog = text;
-                        if (printTrace) RecordEventInLog(text);
+                        errorLog = e.Data;
+                        if (printTrace) RecordEventInLog(e.Data);
                     }
                 };
 
@@ -245,14 +243,12 @@ namespace AlviRex
             String scriptPath = "\"" + scriptFolderPath + scriptName + "\"";
             String command = "/c \"" + scriptPath + " " + scriptArguments + "\"";
             RecordEventInLog(command);
-            var exitCode = await ExecuteProcessAsync("cmd", command, printTrace);
-            return exitCode;
+            return await ExecuteProcessAsync("cmd", command, printTrace);
         }
 
         public async Task<int> ExecuteBatScript(String scriptName, String scriptArguments, bool printTrace = false)
         {
-            var exitCode = await ExecuteScript(scriptName, scriptArguments, printTrace);
-            return exitCode;
+            return await ExecuteScript(scriptName, scriptArguments, printTrace);
         }
 
         private void ReadAppVersionProperties()
@@ -429,8 +425,7 @@ namespace AlviRex
 
         public async Task<int> CheckIfServerRunning()
         {
-            var canDoUpgrade = await ExecuteScript("isServiceRunning.bat", serviceName, true);
-            return canDoUpgrade;
+            return await ExecuteScript("isServiceRunning.bat", serviceName, true);
         }
 
         public async Task<Boolean> CopyPythonDirectory(String filePath, DateTime currentTime, String newPythonVersion)
