@@ -503,7 +503,7 @@ namespace AlviRex
                 zipFile.Dispose();
                 return false;
             }
-            zipFileEntry.ExtractToFile(Path.Combine(scriptFolderPath + "preUpgradeStart.bat"), true);
+            zipFileEntry.ExtractToFile(scriptFolderPath + "preUpgradeStart.bat", true);
             zipFile.Dispose();
             var exitCode = await ExecuteScript("preUpgradeStart.bat", cmdArgs, true);
             if (exitCode != 0)
