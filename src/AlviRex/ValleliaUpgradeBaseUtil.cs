@@ -691,7 +691,7 @@ namespace AlviRex
                     exitCode = await ExecuteScript("postUpgradeStart.bat", cmdArgs + " " + ((int)UpgradeStatus.UPGRADE_SUCCESS).ToString(), true);
                     if (exitCode == 0)
                     {
-                        DrawProgressBar(100);
+                        DrawProgressBar(totalTicks);
                         RecordEventInLog("Upgrade Completed");
                         ConsoleLog("- Upgrade Completed");
                     }
